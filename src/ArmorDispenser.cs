@@ -59,9 +59,9 @@ namespace CoolStuffMod
             // tray front at 0.199 + 0.025 = 0.224. Resize them when a part grows.
             geometry.SetPlacementBounds(new Vector3(0f, 0.81f, 0.01f), new Vector3(0.84f, 1.62f, 0.43f));
 
-            geometry.AddPart("Cabinet", new Vector3(0f, 0.83f, 0f), new Vector3(0.79f, 1.47f, 0.36f), dark, block: true);
+            geometry.AddPart("Cabinet", new Vector3(0f, 0.83f, 0f), new Vector3(0.79f, 1.47f, 0.36f), dark, collides: true);
             // The centre sits at half its height (0.096 / 2), so the plinth rests on the floor.
-            geometry.AddPart("Plinth", new Vector3(0f, 0.048f, 0f), new Vector3(0.84f, 0.096f, 0.40f), stone, block: true);
+            geometry.AddPart("Plinth", new Vector3(0f, 0.048f, 0f), new Vector3(0.84f, 0.096f, 0.40f), stone, collides: true);
 
             // Front details are centred at z 0.18 to 0.20 so they stand out of the cabinet face at
             // 0.36 / 2 = 0.18.
@@ -74,7 +74,7 @@ namespace CoolStuffMod
             geometry.AddPart("Left vest strap", new Vector3(-0.12f, 1.005f, 0.20f), new Vector3(0.09f, 0.09f, 0.025f), stone);
             geometry.AddPart("Right vest strap", new Vector3(0.12f, 1.005f, 0.20f), new Vector3(0.09f, 0.09f, 0.025f), stone);
 
-            geometry.AddPart("Tray", new Vector3(0f, 0.47f, 0.199f), new Vector3(0.61f, 0.075f, 0.05f), gold, block: true);
+            geometry.AddPart("Tray", new Vector3(0f, 0.47f, 0.199f), new Vector3(0.61f, 0.075f, 0.05f), gold, collides: true);
             geometry.AddPart("Service panel", new Vector3(0f, 0.25f, 0.182f), new Vector3(0.63f, 0.23f, 0.022f), stone);
         }
     }

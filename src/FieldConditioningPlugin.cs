@@ -58,8 +58,8 @@ namespace CoolStuffMod
                     BackpackerSkillId, "Backpacker II",
                     $"+{BackpackerSlotBonus} inventory slot", "CoolStuffMod.BackpackerII.png",
                     "CoolStuffMod_BackpackerIILeaflet", 6697382455916195842L,
-                    "ecfc94ab-95aa-4a86-8747-52ad620ed655", skillSlotBonus: BackpackerSlotBonus,
-                    prerequisiteSkill: BackpackerPrerequisite);
+                    "ecfc94ab-95aa-4a86-8747-52ad620ed655", slots: BackpackerSlotBonus,
+                    prerequisiteId: BackpackerPrerequisite);
                 var secondWind = new SkillLeaflet(prefabRoot.transform, Logger,
                     PluginId + ".second-wind", "Second Wind",
                     "Recover 0.5% of maximum health per second after 5 seconds without taking damage.",
@@ -137,7 +137,7 @@ namespace CoolStuffMod
                     typeof(SteadyHands.SafeAudioPatch)
                 })
                 {
-                    harmony.PatchAll(patch);
+                    harmony.CreateClassProcessor(patch).Patch();
                 }
                 foreach (MethodBase method in GameStartupPatch.TargetMethods())
                 {
@@ -621,7 +621,7 @@ namespace CoolStuffMod
             "+1 inventory slot while this rack is in your hideout. Applies when furniture bonuses are loaded.",
             1500, PurchaseLimit, 6697382455916195843L,
             "8a680657-3a62-4bc6-8cec-1dde9fe1046a", "CoolStuffMod.FieldGearRack.png",
-            GearRackModel.Apply, extraItemSlots: SlotBonus);
+            GearRackModel.Apply, itemSlots: SlotBonus);
     }
 
     internal sealed class FurnitureModel

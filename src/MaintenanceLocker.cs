@@ -84,16 +84,16 @@ internal static class MaintenanceLocker
         furniture.AddPart("Cabinet", new Vector3(0f, .80f, 0f), new Vector3(.93f, 1.48f, .40f), green);
         furniture.AddPart("Base", new Vector3(0f, .04f, 0f), new Vector3(.98f, .08f, .44f), dark);
         furniture.AddPart("Top", new Vector3(0f, 1.54f, 0f), new Vector3(.98f, .072f, .44f), green);
-        furniture.AddPart("Left door", new Vector3(-.226f, .82f, .208f), new Vector3(.427f, 1.31f, .024f), door, collider: false);
-        furniture.AddPart("Right door", new Vector3( .226f, .82f, .208f), new Vector3(.427f, 1.31f, .024f), door, collider: false);
-        furniture.AddPart("Left handle", new Vector3(-.075f, .78f, .226f), new Vector3(.037f, .16f, .048f), dark, collider: false);
-        furniture.AddPart("Right handle", new Vector3( .075f, .78f, .226f), new Vector3(.037f, .16f, .048f), dark, collider: false);
-        furniture.AddPart("Service plate", new Vector3(.226f, 1.11f, .225f), new Vector3(.20f, .095f, .016f), brass, collider: false);
+        furniture.AddPart("Left door", new Vector3(-.226f, .82f, .208f), new Vector3(.427f, 1.31f, .024f), door, collides: false);
+        furniture.AddPart("Right door", new Vector3( .226f, .82f, .208f), new Vector3(.427f, 1.31f, .024f), door, collides: false);
+        furniture.AddPart("Left handle", new Vector3(-.075f, .78f, .226f), new Vector3(.037f, .16f, .048f), dark, collides: false);
+        furniture.AddPart("Right handle", new Vector3( .075f, .78f, .226f), new Vector3(.037f, .16f, .048f), dark, collides: false);
+        furniture.AddPart("Service plate", new Vector3(.226f, 1.11f, .225f), new Vector3(.20f, .095f, .016f), brass, collides: false);
         for (var i = 0; i < 3; i++)
         {
             var y = 1.335f - i * .050f;
-            furniture.AddPart("Left vent", new Vector3(-.226f, y, .223f), new Vector3(.23f, .018f, .008f), dark, collider: false);
-            furniture.AddPart("Right vent", new Vector3(.226f, y, .223f), new Vector3(.23f, .018f, .008f), dark, collider: false);
+            furniture.AddPart("Left vent", new Vector3(-.226f, y, .223f), new Vector3(.23f, .018f, .008f), dark, collides: false);
+            furniture.AddPart("Right vent", new Vector3(.226f, y, .223f), new Vector3(.23f, .018f, .008f), dark, collides: false);
         }
     }
 }
