@@ -210,7 +210,7 @@ namespace CoolStuffMod
 
         internal void RemovePatches()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             if (instance == this) instance = null;
         }
 
