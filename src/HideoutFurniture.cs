@@ -167,7 +167,8 @@ internal sealed class HideoutFurniture
 
     // Mod furniture whose owned count also includes pending and placed copies.
     private static bool CountsPendingDelivery(Furniture furniture)
-        => furniture && (furniture.furnitureName == "com.brilarix.coolstuffmod.armor-dispenser.name"
+        => furniture && (furniture.furnitureName == "com.brilarix.coolstuffmod.field-gear-rack.name"
+            || furniture.furnitureName == "com.brilarix.coolstuffmod.armor-dispenser.name"
             || furniture.furnitureName == "com.brilarix.coolstuffmod.supply-cabinet.name"
             || furniture.furnitureName == "com.brilarix.coolstuffmod.maintenance-locker.name");
 

@@ -39,12 +39,18 @@ public static class DeviceContent
         var fuseGame = new GameObject("Fuse Minigame").AddComponent<FuseMinigame>();
         fuseGame.mainCam = cam;
         for (int i = 0; i < 4; i++) fuseGame.fuses.Add(Child<Fuse>(fuseGame.transform, "Fuse " + (i + 1)));
+        StatsPanel();
     }
 
     public static void BuildHideout(List<NetworkObject> sceneObjects)
     {
         Networked<VictoryManager>("Victory", sceneObjects);
+        StatsPanel();
+    }
 
+    // The player's HUD panel of active bonuses.
+    static void StatsPanel()
+    {
         var stats = new GameObject("Player Stats", typeof(RectTransform), typeof(Canvas)).AddComponent<PlayerStats>();
         stats.bonusesCountTxt = Child<TextMeshProUGUI>(stats.transform, "Bonuses Count");
         var list = Child<RefreshLayoutUI>(stats.transform, "Bonuses");

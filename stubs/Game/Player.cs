@@ -42,12 +42,14 @@ public class FPP_Player : NetworkBehaviour
         if (initializedManagers && HasStateAuthority) PlayerHealth();
     }
 
-    // Natural recovery: 0.2% of maximum health per second, paused for 10 s after a hit.
+    // Natural recovery: 1% of maximum health once a second, paused for 10 s after a hit.
     public void PlayerHealth()
     {
         if (healthRegenerationCooldown && Time.time >= regenerateAt) healthRegenerationCooldown = false;
         if (healthRegenerationCooldown || ressurecting || isDead || damage <= 0f) return;
-        damage = Mathf.Max(0f, damage - maxDamage * 0.002f * Time.deltaTime);
+        if (Time.time < regenerateAt + 1f) return;
+        regenerateAt = Time.time;
+        damage = Mathf.Max(0f, damage - maxDamage * 0.01f);
     }
 
     public void TakeDamage(float amount)

@@ -10,8 +10,6 @@ using UnityEngine;
 class Commands
 {
     const string Usage = "Commands: solo, online [CODE], friend CODE, join CODE, menu, text TERM, status, skills, learn ID, loot magazine|card, pickup N, use SLOT, store, buy NAME, wait SECONDS, open, place, deploy MAP, hurt N, armorhit N, device keypad|safe, fail keypad|safe code|fuse, fuses keypad|safe, lockpick basic|advanced POSITION, safe, dial N, bonuses, victory";
-    readonly List<NetworkObject> spawned = new();
-    readonly List<NetworkRunner> friends = new();
 
     static WorldManager World => WorldManager.Instance ? WorldManager.Instance : throw new InvalidOperationException("No world is loaded.");
     static FPP_Player Player => World.localPlayer ? World.localPlayer : throw new InvalidOperationException("No local player.");
@@ -88,7 +86,7 @@ class Commands
             case "safe":
                 Find<SafeMinigame>().BeginMinigame(Player, Find<Safe>());
                 EngineLoop.Step();
-                Say("Safe minigame begun.");
+                Say("Safe minigame begun; combination " + string.Join(", ", Find<Safe>().values));
                 break;
             case "dial": Dial(Number()); break;
             case "bonuses": Bonuses(); break;
@@ -113,7 +111,7 @@ class Commands
     }
 
     // Another player's game, running this plug-in, hosts the room in this process.
-    void Friend(string code)
+    static void Friend(string code)
     {
         var runner = new GameObject("Friend's NetworkRunner").AddComponent<NetworkRunner>();
         UnityEngine.Object.DontDestroyOnLoad(runner.gameObject);
@@ -123,7 +121,6 @@ class Commands
             SessionProperties = new Dictionary<string, SessionProperty> { ["version"] = Application.version }
         }).Result;
         Say($"Friend's room {code}: {result.ShutdownReason} {result.ErrorMessage}");
-        if (result.Ok) friends.Add(runner);
     }
 
     static void Status()
@@ -143,13 +140,13 @@ class Commands
         Say("Active bonuses: " + string.Join(", ", bonusNames.Where(world.bonusManager.CheckIfBonusActive).Select(Text)));
         var objects = world.Runner.GetAllNetworkObjects();
         Say("Placed furniture: " + string.Join(", ", objects.Select(o => o.GetComponent<FurnitureObject>()).Where(f => f && f.assignedFurniture).Select(f => Text(f.assignedFurniture.furnitureName))));
-        Say("Deliveries: " + string.Join(", ", objects.Select(o => o.GetComponent<DropBox>()).Where(b => b).SelectMany(b => b.spawnOnBreak).Select(c => c.name))
-            + " | pickups: " + string.Join(", ", objects.Select(o => o.GetComponent<Pickupable>()).Where(p => p && p.assignedItem).Select(p => Text(p.assignedItem.itemName))));
+        Say($"Drones on their way: {objects.Count(o => o.GetComponent<DeliveryDrone>())} | boxes: " + string.Join(", ", objects.Select(o => o.GetComponent<DropBox>()).Where(b => b).SelectMany(b => b.spawnOnBreak).Select(c => c.name))
+            + " | pickups: " + string.Join(", ", objects.Where(o => o.GetComponent<Pickupable>()).Select(o => $"{o.Id.Raw} {ItemName(o)}")));
         var properties = world.Runner.SessionInfo.Properties;
         Say("Room properties: " + (properties == null ? "" : string.Join(", ", properties.Select(p => $"{p.Key}={p.Value.PropertyValue}"))));
     }
 
-    void Loot(bool card)
+    static void Loot(bool card)
     {
         var spawner = UnityEngine.Object.FindObjectsOfType<ExtraItemSpawner>().FirstOrDefault(s => card ? s.isGoldenCard : s.isSkillMagazine)
                       ?? throw new InvalidOperationException("There is no such loot spawner here.");
@@ -157,17 +154,17 @@ class Commands
         spawner.SpawnItem();
         Say("Pool: " + string.Join(", ", (spawner.lastPool ?? new List<NetworkObject>()).Select(ItemName)));
         if (!spawner.lastSpawned) { Say("Nothing spawned."); return; }
-        spawned.Add(spawner.lastSpawned);
-        Say($"Spawned pickup {spawned.Count - 1}: {ItemName(spawner.lastSpawned)}");
+        Say($"Spawned pickup {spawner.lastSpawned.Id.Raw}: {ItemName(spawner.lastSpawned)}");
     }
 
     static string ItemName(NetworkObject pickup)
         => pickup && pickup.TryGetComponent(out Pickupable p) && p.assignedItem ? Text(p.assignedItem.itemName) : pickup ? pickup.name : "(gone)";
 
-    void Pickup(int index)
+    // N is the pickup's network id, as status and loot show it.
+    static void Pickup(int id)
     {
-        var pickup = index >= 0 && index < spawned.Count && spawned[index] ? spawned[index].GetComponent<Pickupable>() : null;
-        if (!pickup) { Say($"There is no pickup {index}."); return; }
+        var pickup = World.Runner.GetAllNetworkObjects().FirstOrDefault(o => o.Id.Raw == id)?.GetComponent<Pickupable>();
+        if (!pickup) { Say($"There is no pickup {id}."); return; }
         pickup.Pickup(Player);
         var held = Player.weaponManager.heldObject;
         Say("Hand: " + (held ? held.name : "(empty)"));
