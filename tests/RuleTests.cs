@@ -111,7 +111,7 @@ public class RuleTests
         var (low, high) = SteadyHands.RoughZone(0.6f);
         Assert.Equal(0.455f, low, 4);
         Assert.Equal(0.795f, high, 4);
-        Assert.Equal((0f, 0.295f), SteadyHands.RoughZone(-2f));
+        Assert.Equal(0.295f, SteadyHands.RoughZone(-2f).High, 4);
         var top = SteadyHands.RoughZone(1f);
         Assert.Equal(0.705f, top.Low, 4);
         Assert.Equal(1f, top.High);

@@ -33,6 +33,25 @@ public class FurnitureManager : NetworkBehaviour
 
     public int AmountOfFurniture(Furniture furniture) => Placed().Count(p => p.assignedFurniture == furniture);
 
+    static bool InHideout => WorldManager.Instance.loadedMapName == "PlayerHideout";
+
+    // The host brings the hideout's placed furniture back from the save.
+    public override void Spawned()
+    {
+        if (!HasStateAuthority || !InHideout) return;
+        foreach (var id in ES3.Load("PlacedFurniture", new List<long>(), GameContent.Cache))
+        {
+            var prefab = ES3PrefabDatabase.Instance.prefabs.Find(p => p && p.prefabId == id);
+            if (prefab) Runner.Spawn(prefab.GetComponent<NetworkObject>());
+        }
+    }
+
+    public void SaveFurniture()
+    {
+        if (HasStateAuthority && InHideout)
+            ES3.Save("PlacedFurniture", Placed().Select(p => p.GetComponent<ES3Internal.ES3Prefab>().prefabId).ToList(), GameContent.Cache);
+    }
+
     // Placed furniture's slot bonuses; the local inventory is refreshed when they change.
     void Update()
     {

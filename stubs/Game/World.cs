@@ -32,6 +32,7 @@ public class WorldManager : NetworkBehaviour
         if (!HasStateAuthority) return;
         ES3.Save("sharedMoney", sharedMoney, GameContent.Cache);
         ES3.Save("gainedWorldXP", gainedWorldXP, GameContent.Cache);
+        furnitureManager.SaveFurniture();
     }
 
     public void RPC_TriggerLoad(string scene, bool savePlayer)

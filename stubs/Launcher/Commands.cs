@@ -44,7 +44,7 @@ class Commands
             case "status": Status(); break;
             case "skills":
                 foreach (var skill in Player.skillManager.skills)
-                    Say($"{skill.skillID} | {Text(skill.skillName)} | learned: {skill.learned}");
+                    Say($"{skill.skillID} | {Text(skill.skillName)} | learned: {skill.learned}" + (skill.otherSkillRequired ? " | needs " + skill.otherSkillRequired.skillID : ""));
                 break;
             case "learn":
                 Player.skillManager.LearnSkill(arg);
