@@ -227,7 +227,8 @@ public class JobTests
         game.Do("solo");
         game.Furnish("Maintenance Locker");
         game.Furnish("Supply Cabinet");
-        game.Do("deploy Warehouse");
+        // The grants ride in the scene name, but the loader gets the plain destination.
+        Assert.Contains("Loading Warehouse.", game.Do("deploy Warehouse"));
         game.Do("wait 4");
         var granted = game.Do("status");
         Assert.Contains("slot 0: Lockpick x1 wear [25]", granted);

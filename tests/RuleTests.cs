@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BepInEx.Logging;
 using CoolStuffMod;
+using ES3Internal;
 using Fusion;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -124,5 +127,100 @@ public class RuleTests
         Assert.Equal(0.4f, SteadyHands.SafeWarmth(7f, 10, false), 4);
         Assert.Equal(1f, SteadyHands.SafeWarmth(10f, 10, false));
         Assert.Equal(0f, SteadyHands.SafeWarmth(40f, 10, true));
+    }
+
+    static NetworkRunner NewRunner() => new GameObject("runner").AddComponent<NetworkRunner>();
+
+    static StartGameArgs Room(string code, bool host) => new()
+    {
+        GameMode = GameMode.Shared, SessionName = code, IsOpen = true,
+        SessionProperties = host ? new Dictionary<string, SessionProperty> { ["version"] = "1" } : null
+    };
+
+    static void Prepare(NetworkRunner runner, ref StartGameArgs args)
+        => ModSessions.Prepare(runner, ref args, Array.Empty<SkillLeaflet>(), Array.Empty<HideoutFurniture>(), Array.Empty<GoldenCard>());
+
+    [Fact]
+    public void ARunnerIsPreparedOnceAndOnlyBeforeItReachesTheCloud()
+    {
+        ES3PrefabDatabase.Instance = ScriptableObject.CreateInstance<ES3PrefabDatabase>();
+        var solo = NewRunner();
+        var single = new StartGameArgs { GameMode = GameMode.Single };
+        Prepare(solo, ref single);
+        Assert.True(ModSessions.IsPrepared(solo));
+        Assert.NotSame(NetworkProjectConfig.Global, single.Config);
+        Assert.ThrowsAny<ArgumentException>(() => Prepare(solo, ref single));
+
+        var online = NewRunner();
+        var args = Room("CLOUD", true);
+        online.StartGame(args);
+        var error = Assert.Throws<InvalidOperationException>(() => Prepare(online, ref args));
+        Assert.Contains("needs a new Fusion runner", error.Message);
+        Assert.False(ModSessions.IsPrepared(online));
+    }
+
+    [Fact]
+    public void AGuestReadsTheCardBonusFromTheRoom()
+    {
+        ES3PrefabDatabase.Instance = ScriptableObject.CreateInstance<ES3PrefabDatabase>();
+        var host = NewRunner();
+        var guest = NewRunner();
+        var hostArgs = Room("CARDS", true);
+        var guestArgs = Room("CARDS", false);
+        Prepare(host, ref hostArgs);
+        Prepare(guest, ref guestArgs);
+        Assert.True(host.StartGame(hostArgs).Result.Ok);
+        Assert.True(guest.StartGame(guestArgs).Result.Ok);
+        Assert.False(RunCardBonus.ToolCare.IsActive(guest));
+        host.SessionInfo.UpdateCustomProperties(new Dictionary<string, SessionProperty> { ["csm.tool-care"] = true });
+        Assert.True(RunCardBonus.ToolCare.IsActive(guest));
+        Assert.False(RunCardBonus.CircuitBreaker.IsActive(guest));
+        host.Shutdown();
+        guest.Shutdown();
+    }
+
+    [Fact]
+    public void RegisteringAgainIsHarmlessButAClashIsRefused()
+    {
+        var database = ScriptableObject.CreateInstance<ES3PrefabDatabase>();
+        var table = new NetworkPrefabTable();
+        RegisteredPrefab Prefab(long saveId, string guid)
+        {
+            var go = new GameObject("prefab");
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<ES3Prefab>();
+            var prefab = new RegisteredPrefab(saveId, guid);
+            prefab.SetTemplate(go);
+            return prefab;
+        }
+        var first = Prefab(41, "00000000-0000-4000-8000-000000000041");
+        first.Register(table, database);
+        first.Register(table, database);
+        Assert.Single(table.GetEntries());
+        Assert.Single(database.prefabs);
+
+        Assert.Throws<InvalidOperationException>(() => Prefab(41, "00000000-0000-4000-8000-000000000042").Register(new NetworkPrefabTable(), database));
+        var guidClash = Assert.Throws<InvalidOperationException>(() => Prefab(43, "00000000-0000-4000-8000-000000000041").Register(table, database));
+        Assert.Contains("GUID", guidClash.Message);
+        Assert.Single(database.prefabs);
+    }
+
+    [Fact]
+    public void ALeafletSkillNeedsItsPrerequisiteAndIsAddedOnce()
+    {
+        var skills = new GameObject("skills").AddComponent<PlayerSkills>();
+        var leaflet = new SkillLeaflet(new GameObject("templates").transform, new ManualLogSource("test"), "mod.skill", "Skill", "bonus",
+            "CoolStuffMod.BackpackerII.png", "held", 1, "00000000-0000-4000-8000-000000000051", slots: 1, prerequisiteId: "base");
+        Assert.Throws<InvalidOperationException>(() => leaflet.RegisterSkill(skills));
+        Assert.Empty(skills.skills);
+
+        var prerequisite = new GameObject("base").AddComponent<Skill>();
+        prerequisite.skillID = "base";
+        skills.skills.Add(prerequisite);
+        leaflet.RegisterSkill(skills);
+        leaflet.RegisterSkill(skills);
+        Assert.Equal(2, skills.skills.Count);
+        Assert.Same(prerequisite, skills.skills[1].otherSkillRequired);
+        Assert.Equal(1, skills.skills[1].extraItemSlots);
     }
 }
