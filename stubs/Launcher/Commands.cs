@@ -103,7 +103,6 @@ class Commands
     {
         var menu = Find<MainMenu>();
         menu.StartCoroutine(play(menu));
-        RunUntil(() => Ready() || !UnityEngine.Object.FindObjectsOfType<NetworkRunner>().Any(r => !r.IsRunning || r.gameObject.name == "NetworkRunner"), 0.2f);
         RunUntil(Ready, 3f);
         if (!Ready()) { Say("Still at the main menu."); return; }
         var runner = World.Runner;

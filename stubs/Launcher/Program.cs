@@ -12,7 +12,6 @@ static class Program
 {
     static void Main()
     {
-        Console.Out.Flush();
         GameContent.Install();
         LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
         EngineLoop.Run(0.1f);
