@@ -160,7 +160,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void AGuestReadsTheCardBonusFromTheRoom()
+    public async System.Threading.Tasks.Task AGuestReadsTheCardBonusFromTheRoom()
     {
         ES3PrefabDatabase.Instance = ScriptableObject.CreateInstance<ES3PrefabDatabase>();
         var host = NewRunner();
@@ -169,8 +169,8 @@ public class RuleTests
         var guestArgs = Room("CARDS", false);
         Prepare(host, ref hostArgs);
         Prepare(guest, ref guestArgs);
-        Assert.True(host.StartGame(hostArgs).Result.Ok);
-        Assert.True(guest.StartGame(guestArgs).Result.Ok);
+        Assert.True((await host.StartGame(hostArgs)).Ok);
+        Assert.True((await guest.StartGame(guestArgs)).Ok);
         Assert.False(RunCardBonus.ToolCare.IsActive(guest));
         host.SessionInfo.UpdateCustomProperties(new Dictionary<string, SessionProperty> { ["csm.tool-care"] = true });
         Assert.True(RunCardBonus.ToolCare.IsActive(guest));
