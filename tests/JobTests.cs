@@ -134,6 +134,13 @@ public class JobTests
         Assert.Contains("Skill leaflet booklet (24 vertices) printed with CoolStuffMod.SecondWind.png", held);
         game.Do("use 0");
         Assert.Contains(Mod + "second-wind | Second Wind | learned: True", game.Do("skills"));
+
+        // With another player in the room, learned leaflets stay in the pool for them.
+        game.Do("menu");
+        game.Do("online SHARED");
+        game.Do("friend SHARED");
+        game.Do("deploy Warehouse");
+        Assert.Contains("Field Conditioning Leaflet", game.Do("loot magazine"));
     }
 
     [Fact]
@@ -289,6 +296,7 @@ public class JobTests
 
         game.Furnish("Armor Dispenser");
         game.Do("deploy Warehouse");
+        Assert.Contains("armor: 100 worn: True", game.Do("status"));
         game.Do("hurt 50");
         game.Do("wait 10.5");
         Assert.Contains("Armor: 90 worn: True", game.Do("armorhit 10"));
