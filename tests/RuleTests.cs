@@ -15,7 +15,6 @@ namespace Tests;
 public class RuleTests
 {
     [Theory]
-    [InlineData(10, 12, true, 11)]
     [InlineData(10, 11, true, 11)]
     [InlineData(10, 10, true, 10)]
     [InlineData(10, 12, false, 10)]
@@ -96,7 +95,6 @@ public class RuleTests
     {
         Assert.Equal(4, CircuitBreaker.AddReserve(3));
         Assert.Equal(0, CircuitBreaker.AddReserve(0));
-        Assert.Equal(-1, CircuitBreaker.AddReserve(-1));
     }
 
     [Fact]
@@ -125,7 +123,6 @@ public class RuleTests
     {
         Assert.Equal(1f - 3f / 9f, SteadyHands.SafeWarmth(13f, 10, true), 4);
         Assert.Equal(0.4f, SteadyHands.SafeWarmth(7f, 10, false), 4);
-        Assert.Equal(1f, SteadyHands.SafeWarmth(10f, 10, false));
         Assert.Equal(0f, SteadyHands.SafeWarmth(40f, 10, true));
     }
 

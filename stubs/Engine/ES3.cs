@@ -34,8 +34,6 @@ public class ES3
         CopyFields(saved, obj);
     }
 
-    public static void DeleteKey(string key, ES3Settings settings) => Store(settings).Remove(key);
-
     // Saved fields: public and not [NonSerialized]; engine base classes keep their own state.
     static IEnumerable<FieldInfo> Fields(Type type)
     {

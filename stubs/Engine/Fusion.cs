@@ -206,9 +206,7 @@ namespace Fusion
         Room Room => runner.room;
         public bool IsValid => Room != null;
         public string Name => Room?.Name;
-        public bool IsOpen => Room?.IsOpen ?? false;
         public bool IsVisible => Room?.IsVisible ?? false;
-        public int PlayerCount => Room?.Runners.Count ?? 0;
         public IReadOnlyDictionary<string, SessionProperty> Properties => Room?.View;
 
         // Photon takes custom room properties from the master client only.

@@ -7,10 +7,10 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Shader : Object
     {
@@ -37,13 +37,9 @@ namespace UnityEngine
         }
         public bool HasProperty(string property) => shader && shader.Has(property);
         public void SetColor(string property, Color value) => values[property] = value;
-        public Color GetColor(string property) => values.TryGetValue(property, out var v) ? (Color)v : Color.white;
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) ? (float)v : 0f;
         public void SetTexture(string property, Texture value) => values[property] = value;
-        public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? (Texture)v : null;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Texture mainTexture { get => values.TryGetValue("_MainTex", out var v) ? (Texture)v : null; set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => values.TryGetValue("_MainTex_ST", out var v) ? (Vector2)v : Vector2.one; set => values["_MainTex_ST"] = value; }
         public Vector2 mainTextureOffset { get => values.TryGetValue("_MainTex_Offset", out var v) ? (Vector2)v : Vector2.zero; set => values["_MainTex_Offset"] = value; }
     }
@@ -57,7 +53,6 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
         internal void Resize(int w, int h) { width = w; height = h; }
     }
@@ -82,28 +77,21 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
-            => new() { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            => new() { texture = texture };
     }
 
     public sealed class Mesh : Object
     {
         internal static readonly Mesh Cube = MakeCube();
         List<Vector3> verts = new();
-        List<int> tris = new();
-        List<Vector2> uvs = new();
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; private set; }
         public int vertexCount => verts.Count;
-        public Vector3[] vertices => verts.ToArray();
-        public int[] triangles => tris.ToArray();
-        public Vector2[] uv => uvs.ToArray();
         public void SetVertices(List<Vector3> vertices) => verts = new List<Vector3>(vertices);
-        public void SetTriangles(List<int> triangles, int submesh) => tris = new List<int>(triangles);
-        public void SetUVs(int channel, List<Vector2> uv) => uvs = new List<Vector2>(uv);
+        // Nothing is drawn, so triangles, UVs and normals are not kept.
+        public void SetTriangles(List<int> triangles, int submesh) { }
+        public void SetUVs(int channel, List<Vector2> uv) { }
         public void RecalculateNormals() { }
 
         public void RecalculateBounds()
@@ -126,7 +114,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -139,7 +126,6 @@ namespace UnityEngine
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = new[] { value };
         }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -157,12 +143,11 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
+        const float fieldOfView = 60f;
         public int targetDisplay;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public Rect pixelRect => new(0, 0, pixelWidth, pixelHeight);
-        public static Camera main => FindObjectOfType<Camera>();
 
         // A pinhole projection looking along the camera's forward axis.
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -226,7 +211,6 @@ namespace UnityEngine.UI
     {
         public sealed class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick = new();
-        public bool interactable = true;
     }
 
     public sealed class CanvasScaler : Behaviour

@@ -9,8 +9,8 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum PrimitiveType { Cube = 3 }
 
     public class Object
     {
@@ -26,7 +26,6 @@ namespace UnityEngine
             set { if (this is Component c && c.go is not null) c.go.objectName = value; else objectName = value; }
         }
 
-        public int GetInstanceID() => id;
         public override string ToString() => name;
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
@@ -36,13 +35,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var copy = (T)Cloner.Clone(original, null);
-            var t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
-            if (t) { t.localPosition = position; t.localRotation = rotation; }
-            return copy;
-        }
 
         public static void Destroy(Object obj)
         {
@@ -52,8 +44,6 @@ namespace UnityEngine
             else if (obj is Component c) c.go.RemoveComponent(c);
             else obj.destroyed = true;
         }
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -88,9 +78,7 @@ namespace UnityEngine
         internal bool active = true;
         public int layer { get; set; }
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)))
         {
@@ -183,7 +171,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -212,7 +199,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -234,7 +220,6 @@ namespace UnityEngine
                 if (awake && go is not null && go.activeInHierarchy) EngineLoop.Call(this, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => isEnabled && go is not null && go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -249,10 +234,6 @@ namespace UnityEngine
             c.Advance();
             return c;
         }
-
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (var c in routines) c.done = true; }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -268,7 +249,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         public Quaternion rotation
         {
@@ -360,81 +340,27 @@ namespace UnityEngine
         }
     }
 
-    public class Coroutine : YieldInstruction
+    // Each step runs the routine to its next yield; the game's routines yield null, a frame.
+    public sealed class Coroutine
     {
         readonly MonoBehaviour owner;
-        readonly Stack<IEnumerator> stack = new();
-        object waiting;
+        readonly IEnumerator routine;
         internal bool done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
-
-        bool Waiting() => waiting switch
-        {
-            WaitForSeconds w => Time.time < w.until,
-            CustomYieldInstruction c => c.keepWaiting,
-            Coroutine c => !c.done,
-            _ => false
-        };
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
 
         internal void Advance()
         {
-            if (done) return;
-            if (!owner || !owner.gameObject.activeInHierarchy) { done = true; return; }
-            if (Waiting()) return;
-            waiting = null;
-            while (stack.Count > 0)
-            {
-                var top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                var current = top.Current;
-                if (current is IEnumerator nested) { stack.Push(nested); continue; }
-                if (current is WaitForSeconds w) w.until = Time.time + w.seconds;
-                waiting = current;
-                if (current is Coroutine or CustomYieldInstruction && !Waiting()) { waiting = null; continue; }
-                return;
-            }
-            done = true;
+            if (!done) done = !owner || !owner.gameObject.activeInHierarchy || !routine.MoveNext();
         }
-    }
-
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        internal float until;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => !predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => predicate();
     }
 
     public static class Time
     {
         public static float deltaTime => EngineLoop.FrameTime;
-        public static float unscaledDeltaTime => EngineLoop.FrameTime;
-        public static float fixedDeltaTime => EngineLoop.FrameTime;
         public static float time => (float)timeAsDouble;
         public static float unscaledTime => (float)timeAsDouble;
-        public static float realtimeSinceStartup => (float)timeAsDouble;
         public static double timeAsDouble { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     // Stand-in-only: Unity's player loop, stepped by the launcher.
@@ -469,7 +395,6 @@ namespace UnityEngine
         public static void Step()
         {
             SceneManager.LoadPending();
-            Time.frameCount++;
             Time.timeAsDouble += FrameTime;
             foreach (var b in Running())
             {
@@ -588,7 +513,6 @@ namespace UnityEngine
     public static class Application
     {
         public static string version => "1.0.4";
-        public static bool isPlaying => true;
     }
 
     public static class Screen
@@ -615,21 +539,18 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var call in listeners.ToList()) call(); }
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
         public string name { get; internal set; }
         public int handle { get; internal set; }
-        public bool IsValid() => handle != 0;
     }
 
     public static class SceneManager
