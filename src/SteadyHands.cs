@@ -217,6 +217,8 @@ internal static class SteadyHands
     {
         private static void Postfix(BasicLockpickMinigame __instance, FPP_Player __0)
         {
+            // A new start replaces the last start's guide, whose OnDestroy removes its overlay.
+            if (__instance.TryGetComponent(out SteadyHandsLockGuide old)) UnityEngine.Object.Destroy(old);
             if (!CanUse(__0)) return;
             __instance.gameObject.AddComponent<SteadyHandsLockGuide>()
                 .Bind(__instance, null, __0, __instance.mainCam);
@@ -228,6 +230,8 @@ internal static class SteadyHands
     {
         private static void Postfix(AdvancedLockpickMinigame __instance, FPP_Player __0)
         {
+            // A new start replaces the last start's guide, whose OnDestroy removes its overlay.
+            if (__instance.TryGetComponent(out SteadyHandsLockGuide old)) UnityEngine.Object.Destroy(old);
             if (!CanUse(__0)) return;
             __instance.gameObject.AddComponent<SteadyHandsLockGuide>()
                 .Bind(null, __instance, __0, __instance.mainCam);
@@ -240,6 +244,9 @@ internal static class SteadyHands
         private static void Postfix(SafeMinigame __instance, FPP_Player __0,
             Safe ___assignedSafe)
         {
+            // A new start replaces the last start's guide, restoring the number's colour first.
+            if (__instance.TryGetComponent(out SteadyHandsSafeGuide old))
+            { old.UpdateColor(false); UnityEngine.Object.Destroy(old); }
             if (CanUse(__0))
                 __instance.gameObject.AddComponent<SteadyHandsSafeGuide>()
                     .Bind(__instance, ___assignedSafe);

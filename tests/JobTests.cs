@@ -321,6 +321,9 @@ public class JobTests
         Assert.Contains("Suggested zone: anchors", basic);
         Assert.Contains("Tool position: anchors 0.75-0.75", basic);
         Assert.Contains("Tool position: anchors 0.27-0.27", game.Do("lockpick advanced 0.9"));
+        // Starting again replaces each minigame's guide instead of stacking another overlay.
+        game.Do("lockpick basic 45");
+        Assert.Contains("lock guide: shown (2 on screen)", game.Do("lockpick advanced 0.9"));
         game.Do("safe");
         var near = game.Do($"dial {(digit >= 2 ? digit - 2 : digit + 2)}");
         Assert.Contains("click pitch 1.042 volume 0.192", near);

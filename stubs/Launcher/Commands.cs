@@ -256,8 +256,9 @@ class Commands
     // Shows a screen overlay canvas and its parts' placement.
     static void Overlay(string name)
     {
-        var canvas = UnityEngine.Object.FindObjectsOfType<Canvas>().LastOrDefault(c => c.name == name);
-        Say($"{name}: {(canvas ? canvas.enabled ? "shown" : "hidden" : "none")}");
+        var canvases = UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.name == name).ToArray();
+        var canvas = canvases.LastOrDefault();
+        Say($"{name}: {(canvas ? canvas.enabled ? "shown" : "hidden" : "none")} ({canvases.Length} on screen)");
         if (!canvas || !canvas.enabled) return;
         foreach (var rect in canvas.GetComponentsInChildren<RectTransform>().Skip(1))
             Say($"  {rect.name}: anchors {rect.anchorMin.x:0.###}-{rect.anchorMax.x:0.###}, position {rect.anchoredPosition}, size {rect.sizeDelta}");
