@@ -171,16 +171,12 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         public float pitch = 1f;
-        public float volume = 1f;
-        public AudioClip clip;
         // Stand-in-only read-back of the last one-shot played, for the launcher to show.
-        public AudioClip lastOneShotClip;
         public float lastOneShotVolume;
         public float lastOneShotPitch;
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
-            lastOneShotClip = clip;
             lastOneShotVolume = volumeScale;
             lastOneShotPitch = pitch;
         }
