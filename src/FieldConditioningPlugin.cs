@@ -61,12 +61,12 @@ namespace CoolStuffMod
                     "ecfc94ab-95aa-4a86-8747-52ad620ed655", slots: BackpackerSlotBonus,
                     prerequisiteId: BackpackerPrerequisite);
                 var secondWind = new SkillLeaflet(prefabRoot.transform, Logger,
-                    PluginId + ".second-wind", "Second Wind",
+                    SecondWind.SkillId, "Second Wind",
                     "Recover 0.5% of maximum health per second after 5 seconds without taking damage.",
                     "CoolStuffMod.SecondWind.png", "CoolStuffMod_SecondWindLeaflet",
                     6697382455916195847L, "d1060fd0-408f-4804-9e42-523d7ba0c7e5");
                 var steadyHands = new SkillLeaflet(prefabRoot.transform, Logger,
-                    PluginId + ".steady-hands", "Steady Hands",
+                    SteadyHands.SkillId, "Steady Hands",
                     "Shows a rough zone when picking locks and gives earlier audio and visual cues on mechanical safes.",
                     "CoolStuffMod.SteadyHands.png", "CoolStuffMod_SteadyHandsLeaflet",
                     6697382455916195848L, "9cf32851-6f61-4e7a-a8bc-4f8e0c82dd97");

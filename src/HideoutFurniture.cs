@@ -168,9 +168,9 @@ internal sealed class HideoutFurniture
     // Mod furniture whose owned count also includes pending and placed copies.
     private static bool CountsPendingDelivery(Furniture furniture)
         => furniture && (furniture.furnitureName == "com.brilarix.coolstuffmod.field-gear-rack.name"
-            || furniture.furnitureName == "com.brilarix.coolstuffmod.armor-dispenser.name"
-            || furniture.furnitureName == "com.brilarix.coolstuffmod.supply-cabinet.name"
-            || furniture.furnitureName == "com.brilarix.coolstuffmod.maintenance-locker.name");
+            || furniture.furnitureName == ArmorDispenser.NameTerm
+            || furniture.furnitureName == SupplyCabinet.NameTerm
+            || furniture.furnitureName == MaintenanceLocker.NameTerm);
 
     // Reports one owned copy while mod furniture is placed, being placed or still on its way.
     [HarmonyLib.HarmonyPatch(typeof(FurnitureManager), nameof(FurnitureManager.AmountOfFurniture))]

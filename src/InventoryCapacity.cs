@@ -60,7 +60,7 @@ internal static class InventoryCapacity
     internal static int CurrentCapacity(PlayerInventory inventory, int furnitureSlots)
     {
         int requestedSlots = NativeBaseSlots + inventory.skills.extraItemSlots + furnitureSlots;
-        bool hasBackpacker = inventory.skills.CheckIfSkillLearned("com.brilarix.coolstuffmod.backpacker-ii");
+        bool hasBackpacker = inventory.skills.CheckIfSkillLearned(FieldConditioningPlugin.BackpackerSkillId);
         return ExpandedCapacity(Math.Min(requestedSlots, NativeSlotCap), requestedSlots, hasBackpacker);
     }
 

@@ -34,8 +34,8 @@ internal static class MissionDeployment
         // runner.
         if (ModSessions.AllowsContent(runner) && IsHost(runner) && world.loadedMapName == Hideout)
         {
-            if (HideoutFurniture.IsPlacedIn(world, "com.brilarix.coolstuffmod.armor-dispenser.name")) grants |= Benefits.Armor;
-            if (HideoutFurniture.IsPlacedIn(world, "com.brilarix.coolstuffmod.supply-cabinet.name")) grants |= Benefits.Supplies;
+            if (HideoutFurniture.IsPlacedIn(world, ArmorDispenser.NameTerm)) grants |= Benefits.Armor;
+            if (HideoutFurniture.IsPlacedIn(world, SupplyCabinet.NameTerm)) grants |= Benefits.Supplies;
             if (HideoutFurniture.IsPlacedIn(world, MaintenanceLocker.NameTerm)) grants |= Benefits.Maintenance;
         }
         // The grants ride inside the scene name, so every peer receives them through the same RPC.
