@@ -14,7 +14,7 @@ namespace CoolStuffMod;
 /// Raises the inventory's slot count above the game's cap of ten when skills and furniture ask for
 /// more.
 /// </summary>
-[HarmonyLib.HarmonyPatch(typeof(PlayerInventory), nameof(PlayerInventory.CheckSlots))]
+[HarmonyPatch(typeof(PlayerInventory), nameof(PlayerInventory.CheckSlots))]
 internal static class InventoryCapacity
 {
     private const int NativeBaseSlots = 5;
@@ -52,8 +52,8 @@ internal static class InventoryCapacity
     private static void ExpandSlots(ref int originalSlots, PlayerInventory inventory, bool load)
     {
         if (!ModSessions.AllowsContent(inventory.player.Runner)) return;
-        int requestedSlots = inventory.player.WM.furnitureManager.extraItemSlots;
-        originalSlots = Math.Max(originalSlots, CurrentCapacity(inventory, requestedSlots));
+        int furnitureSlots = inventory.player.WM.furnitureManager.extraItemSlots;
+        originalSlots = Math.Max(originalSlots, CurrentCapacity(inventory, furnitureSlots));
         if (load) originalSlots = Math.Max(originalSlots, SavedSlotCount(originalSlots));
     }
 

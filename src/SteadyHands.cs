@@ -35,20 +35,20 @@ internal sealed class SteadyHandsLockGuide : MonoBehaviour
         this.advanced = advanced;
         this.player = player;
         // The overlay is its own root object, not a child of the minigame. OnDestroy removes it.
-        var target = new GameObject("Steady Hands lock guide", typeof(RectTransform),
+        var root = new GameObject("Steady Hands lock guide", typeof(RectTransform),
             typeof(Canvas), typeof(UnityEngine.UI.CanvasScaler));
-        canvas = target.GetComponent<Canvas>();
+        canvas = root.GetComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
         canvas.sortingOrder = 100;
         if (camera) canvas.targetDisplay = camera.targetDisplay;
-        var scaler = target.GetComponent<UnityEngine.UI.CanvasScaler>();
+        var scaler = root.GetComponent<UnityEngine.UI.CanvasScaler>();
         scaler.uiScaleMode = UnityEngine.UI.CanvasScaler.ScaleMode.ScaleWithScreenSize;
         // Sizes are in 1920x1080 reference units, scaled with a 0.5 blend of width and height.
         scaler.referenceResolution = new Vector2(1920f, 1080f);
         scaler.matchWidthOrHeight = 0.5f;
 
         // A small bar with the suggested zone and the tool position.
-        var track = AddImage("Track", target.transform,
+        var track = AddImage("Track", root.transform,
             new Color32(19, 27, 29, 185));
         // The track is centred horizontally, 27 percent up the screen, 260 by 7 reference units.
         track.anchorMin = track.anchorMax = new Vector2(.5f, .27f);
@@ -74,8 +74,8 @@ internal sealed class SteadyHandsLockGuide : MonoBehaviour
 
         canvas.enabled = true;
         var zone = SteadyHands.RoughZone(target);
-        band.anchorMin = new Vector2(zone.Item1, 0f);
-        band.anchorMax = new Vector2(zone.Item2, 1f);
+        band.anchorMin = new Vector2(zone.Low, 0f);
+        band.anchorMax = new Vector2(zone.High, 1f);
         band.offsetMin = band.offsetMax = Vector2.zero;
         float x = Mathf.Clamp01(current);
         needle.anchorMin = new Vector2(x, 0f);
@@ -122,10 +122,10 @@ internal sealed class SteadyHandsLockGuide : MonoBehaviour
 
     private static RectTransform AddImage(string name, Transform parent, Color tint)
     {
-        var target = new GameObject(name, typeof(RectTransform), typeof(UnityEngine.UI.Image));
-        var rect = (RectTransform)target.transform;
+        var part = new GameObject(name, typeof(RectTransform), typeof(UnityEngine.UI.Image));
+        var rect = (RectTransform)part.transform;
         rect.SetParent(parent, false);
-        var image = target.GetComponent<UnityEngine.UI.Image>();
+        var image = part.GetComponent<UnityEngine.UI.Image>();
         image.color = tint;
         // The overlay does not catch clicks meant for the minigame.
         image.raycastTarget = false;
